@@ -1,0 +1,1 @@
+document.body.append("comic 模块已加载。 ");

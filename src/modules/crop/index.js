@@ -1,0 +1,1 @@
+document.body.append("crop 模块已加载。 ");
