@@ -73,8 +73,7 @@ internal static class Engine
         var agent = Path.Combine(InstalledModules.DirectoryFor("engine", "engine"), "meltario-agent.exe");
         var settings = Path.Combine(root, "desktop-settings.json");
         var cloud = "http://127.0.0.1:18761";
-        // A settings file without cloud_url throws here rather than falling back to the default.
-        if (File.Exists(settings)) cloud = JsonDocument.Parse(File.ReadAllText(settings)).RootElement.GetProperty("cloud_url").GetString()!;
+        if (File.Exists(settings) && JsonDocument.Parse(File.ReadAllText(settings)).RootElement.TryGetProperty("cloud_url", out var configured)) cloud = configured.GetString()!;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -192,7 +191,7 @@ internal sealed class Workbench : Form
             if (Environment.GetEnvironmentVariable("LM_HEADLESS_TEST") == "1") { Environment.ExitCode = 1; Close(); return; }
             // A dispatched child leaves rollback messaging to its parent and reports failure
             // through exit code 10.
-            if (InstalledModules.Rollback() && Environment.GetEnvironmentVariable("LM_HOST_DISPATCH") != "1")
+            if (Environment.GetEnvironmentVariable("LM_HOST_DISPATCH") != "1" && InstalledModules.Rollback())
             {
                 MessageBox.Show(this, "新版启动失败，已恢复上一组模块。请重新打开软件。", "灵猫智画更新");
                 Close();
