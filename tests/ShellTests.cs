@@ -129,7 +129,7 @@ public sealed class ShellTests : IDisposable
         File.WriteAllText(Path.Combine(Modules, "trusted-release.json"), "{\"highest\":3,\"failed\":[2]}");
         Assert.Equal(awaiting ? 0 : 1, Exit(Start("--smoke-test")));
         Assert.True(File.Exists(Path.Combine(data, "smoke-error.txt")));
-        Assert.Equal(awaiting ? "{\"release\":1,\"needs_startup_check\":false" : "{\"release\": 2", Text("modules/current.json").Substring(0, awaiting ? 40 : 13));
+        Assert.StartsWith(awaiting ? "{\"release\":1,\"needs_startup_check\":false" : "{\"release\": 2", Text("modules/current.json"));
         Assert.Equal("{\"highest\":3,\"failed\":[2]}", Text("modules/trusted-release.json"));
     }
 
