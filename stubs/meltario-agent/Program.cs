@@ -16,9 +16,9 @@ while (true)
 {
     var context = listener.GetContext();
     var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+    if (path == "/health") { context.Response.Close(); continue; }
     string? file = null;
-    if (path == "/health") context.Response.StatusCode = 200;
-    else if (path.StartsWith("/modules/"))
+    if (path.StartsWith("/modules/"))
     {
         var parts = path.Split(new[] { '/' }, 4);
         if (parts.Length == 4 && snapshot.RootElement.TryGetProperty("modules", out var set) && set.TryGetProperty(parts[2], out var module))
@@ -31,6 +31,6 @@ while (true)
         var bytes = File.ReadAllBytes(file);
         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
     }
-    else if (path != "/health") context.Response.StatusCode = 404;
+    else context.Response.StatusCode = 404;
     context.Response.Close();
 }
